@@ -36,6 +36,8 @@ namespace BackEnd.Tests
                 Assert.Equal("Declare @on as bit" + n + "set @on = " + n + "1", db.GenerateParam<bool>("on", "bit", true));
                 Assert.Equal("Declare @off as bit" + n + "set @off = " + n + "0", db.GenerateParam<bool>("off", "bit", false));
                 Assert.Equal("Declare @x as int" + n + "set @x = " + n + " null ", db.GenerateParam<int?>("x", "int", null));
+                Assert.Equal("Declare @price as decimal(9,2)" + n + "set @price = " + n + "'12.5'", db.GenerateParam<decimal>("price", "decimal(9,2)", 12.5m));
+                Assert.Equal("Declare @day as datetime" + n + "set @day = " + n + "'2026-12-13T14:05:06.000'", db.GenerateParam<DateTime>("day", "datetime", new DateTime(2026, 12, 13, 14, 5, 6)));
             }
         }
 

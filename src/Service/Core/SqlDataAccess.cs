@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -44,17 +45,22 @@ namespace Service.Core
                     s.Append(" null ");
                     return s.ToString();
                 }
-                // Only int and bool get a literal here. Bool is written as 1 or 0 to suit a SQL
-                // bit.
+                // An int is written as its number. Bool is written as 1 or 0 to suit a SQL bit. Any
+                // other value is a quoted literal in invariant form, a DateTime in ISO 8601.
                 if (value is int)
                 {
                     int v = Convert.ToInt32(value);
                     s.Append(v.ToString());
                 }
-                if (value is bool)
+                else if (value is bool)
                 {
                     bool v = Convert.ToBoolean(value);
                     s.Append((v) ? "1" : "0");
+                }
+                else
+                {
+                    string v = value is DateTime ? ((DateTime)(object)value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
+                    s.Append("'" + v.Replace("'", "''") + "'");
                 }
 
                 return s.ToString();

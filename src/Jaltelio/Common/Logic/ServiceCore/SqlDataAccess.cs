@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Text;
 
 namespace Jaltelio.Common.Logic.ServiceCore
@@ -45,10 +46,15 @@ namespace Jaltelio.Common.Logic.ServiceCore
                 int v = Convert.ToInt32(value);
                 sb.Append(v.ToString());
             }
-            if (value is bool)
+            else if (value is bool)
             {
                 bool v = Convert.ToBoolean(value);
                 sb.Append(v ? "1" : "0");
+            }
+            else
+            {
+                string v = value is DateTime ? ((DateTime)(object)value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
+                sb.Append("'" + v.Replace("'", "''") + "'");
             }
             return sb.ToString();
         }
