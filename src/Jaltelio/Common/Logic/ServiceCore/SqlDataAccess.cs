@@ -15,7 +15,7 @@ namespace Jaltelio.Common.Logic.ServiceCore
         public SqlDataAccess(string connectionString)
         {
             this._connectionString = connectionString;
-       }
+        }
 
         /// <summary>
         /// Function To Generate Parameter To Be Added To Sql Statement
@@ -120,11 +120,11 @@ namespace Jaltelio.Common.Logic.ServiceCore
                                 string colname = reader.GetName(i);
                                 if (!dt.Columns.Contains(colname))
                                 {
-                                    DataColumn col = dt.Columns.Add(colname, Type.GetType("System.Object") ?? typeof(string));
+                                    dt.Columns.Add(colname, Type.GetType("System.Object"));
                                 }
                                 else
                                 {
-                                    DataColumn col = dt.Columns.Add(colname + Guid.NewGuid().ToString(), Type.GetType("System.Object") ?? typeof(string));
+                                    dt.Columns.Add(colname + Guid.NewGuid().ToString(), Type.GetType("System.Object"));
                                 }
 
                             }
