@@ -256,7 +256,6 @@ namespace Service.Core
 
 
                 string temp = param;
-                string toProc = param;
                 // Leading items that contain a comma are passed through verbatim while isTop is
                 // still true. The first item without a comma clears isTop, and every later item is
                 // processed.
@@ -265,7 +264,7 @@ namespace Service.Core
                     isTop = false;
 
                     // Cek Like any something or match["']
-                    Match ma = Regex.Match(toProc, @"(?:^@\w[\w_\s]*=[\s]*(?:'(.*)'$|(.*)$)|^(?:'(.*)'$|(.*)$))");
+                    Match ma = Regex.Match(param, @"(?:^@\w[\w_\s]*=[\s]*(?:'(.*)'$|(.*)$)|^(?:'(.*)'$|(.*)$))");
                     if (ma.Groups[1].Success)
                     {
                         string v = ma.Groups[1].Value;
@@ -275,7 +274,7 @@ namespace Service.Core
                         // transform 'something' to ''something''
                         newV = Regex.Replace(newV, @"[']+", "''");
 
-                        temp = !string.IsNullOrEmpty(newV) ? toProc.Replace(v, newV) : toProc;
+                        temp = !string.IsNullOrEmpty(newV) ? param.Replace(v, newV) : param;
                     }
                     else if (ma.Groups[2].Success)
                     {
@@ -291,15 +290,15 @@ namespace Service.Core
                             // Numbers and the word null stay unquoted, so "@id = 5" is kept as it
                             // is. Other text is quoted, so "@n = abc" becomes "@n = 'abc'".
                             if (Regex.IsMatch(newV, @"^[+-]?(?:\d+\.?|,?\d*|\d*(\.?|,?)\d+)[\r\n]*$") || newV.ToLower() == "null")
-                                temp = toProc;
+                                temp = param;
                             else
                             {
-                                temp = toProc.Replace(v, "'" + newV + "'");
+                                temp = param.Replace(v, "'" + newV + "'");
                             }
                         }
                         else
                         {
-                            temp = toProc;
+                            temp = param;
                         }
                     }
                     else if (ma.Groups[3].Success)
@@ -311,7 +310,7 @@ namespace Service.Core
                         // transform 'something' to ''something''
                         newV = Regex.Replace(newV, @"[']+", "''");
 
-                        temp = !string.IsNullOrEmpty(newV) ? toProc.Replace(v, newV) : toProc;
+                        temp = !string.IsNullOrEmpty(newV) ? param.Replace(v, newV) : param;
 
                     }
                     else if (ma.Groups[4].Success)
@@ -325,15 +324,15 @@ namespace Service.Core
                         if (!string.IsNullOrEmpty(newV))
                         {
                             if (Regex.IsMatch(newV, @"^[+-]?(?:\d+\.?|,?\d*|\d*(\.?|,?)\d+)[\r\n]*$") || newV.ToLower() == "null")
-                                temp = toProc;
+                                temp = param;
                             else
                             {
-                                temp = toProc.Replace(v, "'" + newV + "'");
+                                temp = param.Replace(v, "'" + newV + "'");
                             }
                         }
                         else
                         {
-                            temp = toProc;
+                            temp = param;
                         }
                     }
                 }

@@ -203,7 +203,6 @@ namespace Jaltelio.Common.Logic.ServiceCore
                     sb.Append(",");
                 }
                 string fixedString = s;
-                string shadow = s;
                 if (isFirst && s.Contains(","))
                 {
                     sb.Append(fixedString);
@@ -211,13 +210,13 @@ namespace Jaltelio.Common.Logic.ServiceCore
                 }
                 isFirst = false;
                 // check if the parameter is a string and matches a single quote pair - pick it up
-                System.Text.RegularExpressions.Match mtc = System.Text.RegularExpressions.Regex.Match(shadow, @"(?:^@\w[\w_\s]*=[\s]*(?:'(.*)'$|(.*)$)|^(?:'(.*)'$|(.*)$))");
+                System.Text.RegularExpressions.Match mtc = System.Text.RegularExpressions.Regex.Match(s, @"(?:^@\w[\w_\s]*=[\s]*(?:'(.*)'$|(.*)$)|^(?:'(.*)'$|(.*)$))");
                 if (mtc.Groups[1].Success) // Named parameter with single quote
                 {
                     string origParam = mtc.Groups[1].Value;
                     string modifiedParam = System.Text.RegularExpressions.Regex.Replace(origParam, @"[']+", "\'");
                     modifiedParam = System.Text.RegularExpressions.Regex.Replace(modifiedParam, @"[']+", "''");
-                    fixedString = (!string.IsNullOrEmpty(modifiedParam)) ? shadow.Replace(origParam, modifiedParam) : shadow;
+                    fixedString = (!string.IsNullOrEmpty(modifiedParam)) ? s.Replace(origParam, modifiedParam) : s;
                 }
                 else if (mtc.Groups[2].Success) // Named parameter without single quote
                 {
@@ -231,16 +230,16 @@ namespace Jaltelio.Common.Logic.ServiceCore
                             @"^[+-]?(?:\d+\.?|,?\d*|\d*(\.?|,?)\d+)[\r\n]*$")
                             || modifiedParam.ToLower() == "null")
                         {
-                            fixedString = shadow;
+                            fixedString = s;
                         }
                         else
                         {
-                            fixedString = shadow.Replace(origParam, "'" + modifiedParam + "'");
+                            fixedString = s.Replace(origParam, "'" + modifiedParam + "'");
                         }
                     }
                     else
                     {
-                        fixedString = shadow;
+                        fixedString = s;
                     }
                 }
                 else if (mtc.Groups[3].Success) // Non-named parameter with single quote
@@ -249,7 +248,7 @@ namespace Jaltelio.Common.Logic.ServiceCore
                     string modifiedParam = System.Text.RegularExpressions.Regex.Replace(origParam, @"[']+", "\'");
                     modifiedParam = System.Text.RegularExpressions.Regex.Replace(modifiedParam, @"[']+", "''");
 
-                    fixedString = (!string.IsNullOrEmpty(modifiedParam)) ? shadow.Replace(origParam, modifiedParam) : shadow;
+                    fixedString = (!string.IsNullOrEmpty(modifiedParam)) ? s.Replace(origParam, modifiedParam) : s;
                 }
                 else if (mtc.Groups[4].Success) // Non-named parameter without single quote
                 {
@@ -263,16 +262,16 @@ namespace Jaltelio.Common.Logic.ServiceCore
                             @"^[+-]?(?:\d+\.?|,?\d*|\d*(\.?|,?)\d+)[\r\n]*$")
                             || modifiedParam.ToLower() == "null")
                         {
-                            fixedString = shadow;
+                            fixedString = s;
                         }
                         else
                         {
-                            fixedString = shadow.Replace(origParam, "'" + modifiedParam + "'");
+                            fixedString = s.Replace(origParam, "'" + modifiedParam + "'");
                         }
                     }
                     else
                     {
-                        fixedString = shadow;
+                        fixedString = s;
                     }
                 }
                 sb.Append(fixedString);
