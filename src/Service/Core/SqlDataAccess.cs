@@ -59,7 +59,7 @@ namespace Service.Core
                 }
                 else
                 {
-                    string v = value is DateTime ? ((DateTime)(object)value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
+                    string v = value is DateTime day ? day.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
                     s.Append("'" + v.Replace("'", "''") + "'");
                 }
 

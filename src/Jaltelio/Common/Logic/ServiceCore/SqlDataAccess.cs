@@ -53,7 +53,7 @@ namespace Jaltelio.Common.Logic.ServiceCore
             }
             else
             {
-                string v = value is DateTime ? ((DateTime)(object)value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
+                string v = value is DateTime day ? day.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
                 sb.Append("'" + v.Replace("'", "''") + "'");
             }
             return sb.ToString();
